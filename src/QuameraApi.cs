@@ -136,7 +136,7 @@ namespace Quamera
                        $"&channel={Uri.EscapeDataString(Config.UpdateChannel)}" +
                        $"&version={Uri.EscapeDataString(Config.AppVersion)}";
             var resp = await Json<NoticeList>(Req(HttpMethod.Get, path)).ConfigureAwait(false);
-            // Returns the list exactly as parsed, so a response without "notices" yields null.
+            // Returns the list exactly as parsed; a response without "notices" yields an empty list.
             return resp.Notices;
         }
 

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Quamera;
 
 /// <summary>WAV с заголовком нужен целиком - аудио копим в памяти и шлём одним куском.</summary>

@@ -25,7 +25,7 @@ public partial class SettingsView : UserControl
             // A load forces a billing refresh instead of relying on cached figures, and the timer
             // below repeats it every minute while the view is shown.
             _s.RefreshBilling(force: true);
-            _s.CheckForUpdates(interactive: false);
+            _s.CheckForUpdates(force: false);
             _s.RefreshPermissions();
             _refresh.Start();
             // Renders once straight away so the screen is filled from the current state without
@@ -128,7 +128,7 @@ public partial class SettingsView : UserControl
         // One button does two jobs: it installs an offered update, or it runs a check that counts
         // as user-initiated.
         if (_s.Update != null) _s.InstallUpdate();
-        else _s.CheckForUpdates(interactive: true);
+        else _s.CheckForUpdates(force: true);
     }
 
     private void SignOut_Click(object sender, RoutedEventArgs e)
