@@ -43,9 +43,12 @@ public sealed class AudioCapture : IDisposable
 
     public void Start()
     {
-        Open(() => new WasapiLoopbackCapture(), "Не удалось записать звук компьютера");
+        Open(() => new WasapiLoopbackCapture(),
+            "Не удалось начать запись звука компьютера.",
+            "Запись звука компьютера прервалась.");
         Open(() => new WasapiCapture(),
-            "Микрофон недоступен, записывается только звук компьютера. Проверьте доступ к микрофону в параметрах Windows");
+            "Микрофон недоступен: записывается только звук компьютера. Проверьте доступ к микрофону в параметрах Windows.",
+            "Микрофон отключился: дальше записывается только звук компьютера.");
         if (_devices.Count == 0) return;
 
         lock (_lock) _running = true;
@@ -54,7 +57,7 @@ public sealed class AudioCapture : IDisposable
     }
 
     /// <summary>Opens one device and feeds it into the mixer; a failure is reported, not thrown.</summary>
-    private void Open(Func<IWaveIn> create, string failure)
+    private void Open(Func<IWaveIn> create, string cantStart, string stopped)
     {
         IWaveIn? device = null;
         try
@@ -64,16 +67,16 @@ public sealed class AudioCapture : IDisposable
             device.DataAvailable += (_, e) => input.Add(e.BufferSpan);
             device.RecordingStopped += (_, e) =>
             {
-                if (e.Exception != null) Error?.Invoke($"{failure}: {e.Exception.Message}");
+                if (e.Exception != null) Error?.Invoke(stopped);
             };
             device.StartRecording();
             lock (_lock) _mixer.AddMixerInput(input.Ready.ToSampleProvider());
             _devices.Add(device);
         }
-        catch (Exception ex)
+        catch
         {
             device?.Dispose();
-            Error?.Invoke($"{failure}: {ex.Message}");
+            Error?.Invoke(cantStart);
         }
     }
 
