@@ -35,10 +35,11 @@ public partial class App : Application
 
     public void CloseMainWindow() => _main?.Close();
 
-    public void Quit()
+    public async void Quit()
     {
         AppState.Shared.StopRecording(); // flush partial chunk + end session before exit
         _tray?.Dispose();
+        await AppState.Shared.Pending; // the queued uploads and the session end finish before exit
         Shutdown();
     }
 }

@@ -85,6 +85,9 @@ public sealed class AppState : INotifyPropertyChanged
 
     // single serial chain: shutdown must end the session only after every chunk POST attempt finished
     Task _chain = Task.CompletedTask;
+    readonly object _chainLock = new();
+    /// <summary>Completes when every upload and session end queued so far has finished.</summary>
+    public Task Pending => _chain;
     readonly DispatcherTimer _heartbeat = new() { Interval = TimeSpan.FromSeconds(30) };
     readonly DispatcherTimer _updateTimer = new() { Interval = TimeSpan.FromHours(6) };
     DateTime _lastBillingRefresh = DateTime.MinValue;
@@ -301,7 +304,7 @@ public sealed class AppState : INotifyPropertyChanged
 
         var capture = new AudioCapture();
         capture.Error += msg => _ui.BeginInvoke(() => LastError = msg);
-        capture.ChunkReady += wav => _ui.BeginInvoke(() => HandleChunk(wav));
+        capture.ChunkReady += wav => HandleChunk(wav); // queued at once, so before the session end of StopRecording
         _capture = capture;
         capture.Start();
 
@@ -368,13 +371,16 @@ public sealed class AppState : INotifyPropertyChanged
     /// <summary>UI-dispatcher continuation: read/write LastError only from that thread.</summary>
     void Enqueue(Func<Task> work, Action? after = null)
     {
-        var prev = _chain;
-        _chain = Task.Run(async () =>
+        lock (_chainLock) // chunks are queued from the capture's timer thread too
         {
-            try { await prev; } catch { }
-            try { await work(); } catch { }
-            if (after != null) await _ui.InvokeAsync(after);
-        });
+            var prev = _chain;
+            _chain = Task.Run(async () =>
+            {
+                try { await prev; } catch { }
+                try { await work(); } catch { }
+                if (after != null) await _ui.InvokeAsync(after);
+            });
+        }
     }
 
     async void SendHeartbeat()

@@ -104,8 +104,9 @@ public sealed class AudioCapture : IDisposable
                     }
                 }
             }
+            // Raised under the lock, so a chunk is handed on before Stop can take the rest.
+            foreach (var wav in ready) ChunkReady?.Invoke(wav);
         }
-        foreach (var wav in ready) ChunkReady?.Invoke(wav);
     }
 
     /// <summary>Stops both devices, after taking what the clock is due up to now.</summary>

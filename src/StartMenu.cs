@@ -50,8 +50,10 @@ namespace Quamera
             {
                 var web = Path.Combine(Folder, WebShortcut);
                 if (File.Exists(web)) File.Delete(web);
-                // Deletes the folder only when empty, leaving it if the moved Quamera.lnk or
-                // anything else remains.
+                // Install moved the main shortcut here, out of the installer's sight.
+                var moved = Path.Combine(Folder, "Quamera.lnk");
+                if (File.Exists(moved)) File.Delete(moved);
+                // Deletes the folder only when empty, leaving it if anything else remains.
                 if (Directory.Exists(Folder) && !Directory.EnumerateFileSystemEntries(Folder).Any())
                     Directory.Delete(Folder);
             }

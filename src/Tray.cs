@@ -16,7 +16,7 @@ public sealed class Tray : IDisposable
 {
     /// <summary>
     /// Tray holds the icon, the blink timer and one popup that is reused; Dispose hides the icon,
-    /// stops the timer and closes the popup.
+    /// stops the timer, stops following the state and closes the popup.
     /// </summary>
     private readonly App _app;
     private readonly WinForms.NotifyIcon _icon;
@@ -131,6 +131,7 @@ public sealed class Tray : IDisposable
 
     public void Dispose()
     {
+        AppState.Shared.PropertyChanged -= OnState;
         _blink.Stop();
         _icon.Visible = false;
         _icon.Dispose();
