@@ -83,7 +83,6 @@ public sealed class AudioCapture : IDisposable
     /// <summary>Takes the samples the clock is due from the mixer into the chunk.</summary>
     private void Pump()
     {
-        var ready = new List<byte[]>();
         lock (_lock)
         {
             if (!_running) return;
@@ -99,13 +98,12 @@ public sealed class AudioCapture : IDisposable
                     _chunk[_count++] = (short)Math.Clamp(_mix[i] * 32767f, -32768f, 32767f);
                     if (_count == _chunk.Length)
                     {
-                        ready.Add(WavWriter.Wav(_chunk, SampleRate));
+                        // Raised under the lock, so a chunk is handed on before Stop can take the rest.
+                        ChunkReady?.Invoke(WavWriter.Wav(_chunk, SampleRate));
                         _count = 0;
                     }
                 }
             }
-            // Raised under the lock, so a chunk is handed on before Stop can take the rest.
-            foreach (var wav in ready) ChunkReady?.Invoke(wav);
         }
     }
 

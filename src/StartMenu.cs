@@ -13,6 +13,7 @@ namespace Quamera
     {
         public const string OpenWebArg = "--open-web";
         private const string WebShortcut = "Quamera в браузере.lnk";
+        private const string MainShortcut = "Quamera.lnk";
 
         private static string Programs =>
             Environment.GetFolderPath(Environment.SpecialFolder.Programs);
@@ -25,8 +26,8 @@ namespace Quamera
             {
                 Directory.CreateDirectory(Folder);
 
-                var root = Path.Combine(Programs, "Quamera.lnk");
-                var moved = Path.Combine(Folder, "Quamera.lnk");
+                var root = Path.Combine(Programs, MainShortcut);
+                var moved = Path.Combine(Folder, MainShortcut);
                 // If the subfolder already has the shortcut, the root copy is a duplicate from an
                 // update and is deleted instead of moved.
                 if (File.Exists(root))
@@ -51,7 +52,7 @@ namespace Quamera
                 var web = Path.Combine(Folder, WebShortcut);
                 if (File.Exists(web)) File.Delete(web);
                 // Install moved the main shortcut here, out of the installer's sight.
-                var moved = Path.Combine(Folder, "Quamera.lnk");
+                var moved = Path.Combine(Folder, MainShortcut);
                 if (File.Exists(moved)) File.Delete(moved);
                 // Deletes the folder only when empty, leaving it if anything else remains.
                 if (Directory.Exists(Folder) && !Directory.EnumerateFileSystemEntries(Folder).Any())
