@@ -14,8 +14,8 @@ public sealed class SlideIcon : Grid
 {
     public enum Kind { Record, Speakers, Search }
     /// <summary>
-    /// Shared by every glyph and by Dot, so all icons use the same accent colour; SoundWave repeats
-    /// the same RGB in its bar brushes.
+    /// Shared by every glyph and by Silhouette, so all icons use the same accent colour; SoundWave
+    /// repeats the same RGB in its bar brushes.
     /// </summary>
     private static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(0xA8, 0xC5, 0xFF));
 
@@ -47,8 +47,8 @@ public sealed class SlideIcon : Grid
             case Kind.Speakers:
                 {
                     // deux silhouettes + barres
-                    Dot(4, 6, 1.0, ref canvas);
-                    Dot(14, 9, 0.85, ref canvas);
+                    Silhouette(4, 6, 1.0, canvas);
+                    Silhouette(14, 9, 0.85, canvas);
                     for (int i = 0; i < 3; i++)
                     {
                         var b = new Rectangle { Width = 2, Height = 10, RadiusX = 1, RadiusY = 1, Fill = Accent,
@@ -56,9 +56,8 @@ public sealed class SlideIcon : Grid
                         // Bars sit at x = 24, 27, 30; the third ends at 32, the canvas edge.
                         Canvas.SetLeft(b, 24 + i * 3); Canvas.SetTop(b, 9);
                         canvas.Children.Add(b);
-                        // Staggered starts of 0, 0.35 and 0.7 s keep the three bars out of phase;
-                        // the explicit Duration repeats the constructor's 1.1 s.
-                        var a = new DoubleAnimation(0.35, 1, TimeSpan.FromSeconds(1.1)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, BeginTime = TimeSpan.FromSeconds(i * 0.35), Duration = TimeSpan.FromSeconds(1.1) };
+                        // Staggered starts of 0, 0.35 and 0.7 s keep the three bars out of phase.
+                        var a = new DoubleAnimation(0.35, 1, TimeSpan.FromSeconds(1.1)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, BeginTime = TimeSpan.FromSeconds(i * 0.35) };
                         ((ScaleTransform)b.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty, a);
                     }
                     break;
@@ -82,13 +81,13 @@ public sealed class SlideIcon : Grid
         }
     }
 
-    private static void Dot(double x, double y, double s, ref Canvas c)
+    private static void Silhouette(double x, double y, double s, Canvas c)
     {
         var ring = new Ellipse { Width = 7 * s, Height = 7 * s, Stroke = Accent, StrokeThickness = 1.6 };
         Canvas.SetLeft(ring, x); Canvas.SetTop(ring, y);
         var arc = new System.Windows.Shapes.Path { Stroke = Accent, StrokeThickness = 1.6 };
         // arc des épaules
-        arc.Data = System.Windows.Media.Geometry.Parse(FormattableString.Invariant($"M {x-3*s},{y+17*s} A {6.5*s},{6.5*s} 0 0 1 {x+10*s},{y+17*s}"));
+        arc.Data = Geometry.Parse(FormattableString.Invariant($"M {x-3*s},{y+17*s} A {6.5*s},{6.5*s} 0 0 1 {x+10*s},{y+17*s}"));
         c.Children.Add(ring); c.Children.Add(arc);
     }
 }
