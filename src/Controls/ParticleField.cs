@@ -24,13 +24,13 @@ public sealed class ParticleField : FrameworkElement
         public static readonly Look Panel = new() { Step = 2, DotMin = 0.45, DotMax = 0.95, Jitter = 0.55, Drift = 0.35, Depth = 0.7 };
     }
 
-    private struct P
+    private struct Particle
     {
         public double X, Y, Tx, Ty, Rx, Ry, Size, TSize, Op, TOp;
         public double Drift, DriftSpeed, AmpX, AmpY, Z;
     }
 
-    private P[] _p = [];
+    private Particle[] _particles = [];
     private DateTime? _start, _last;
     private double _formMs = 2200, _depth = 2;
     private bool _paused;
@@ -82,12 +82,12 @@ public sealed class ParticleField : FrameworkElement
         _formMs = formMs;
         _depth = look.Depth;
         var targets = Targets(text, rect, look);
-        _p = targets.Select(pt =>
+        _particles = targets.Select(pt =>
         {
             var z = R(-1, 1);
             var dot = R(look.DotMin, look.DotMax) * (1 + 0.35 * z);
             var op = R(0.5, 1) * (0.55 + 0.45 * (z + 1) / 2);
-            var p = new P
+            var p = new Particle
             {
                 X = settled ? pt.X : R(0, canvas.Width),
                 Y = settled ? pt.Y : R(0, canvas.Height),
@@ -120,13 +120,13 @@ public sealed class ParticleField : FrameworkElement
         if (targets.Count == 0)
             return;
 
-        var live = _p.ToList();
+        var live = _particles.ToList();
         // Missing dots are copies of random live dots, so they start at that dot's position and
         // drift and fade in from opacity 0.
         while (live.Count < targets.Count)
         {
             // With no live dots the new one starts at the origin with default drift.
-            var extra = live.Count > 0 ? live[_rnd.Next(live.Count)] : new P { DriftSpeed = 0.0002, AmpX = 0.8, AmpY = 0.6 };
+            var extra = live.Count > 0 ? live[_rnd.Next(live.Count)] : new Particle { DriftSpeed = 0.0002, AmpX = 0.8, AmpY = 0.6 };
             extra.Op = 0;
             extra.Z = R(-1, 1);
             live.Add(extra);
@@ -152,7 +152,7 @@ public sealed class ParticleField : FrameworkElement
             }
             live[i] = p;
         }
-        _p = live.ToArray();
+        _particles = live.ToArray();
         // A null start restarts the emergence ramp and the faster easing on the next frame.
         _start = null; // the act-one curve again
     }
@@ -160,7 +160,7 @@ public sealed class ParticleField : FrameworkElement
     private void OnFrame(object? sender, EventArgs e)
     {
         // Nothing to do while paused, empty or hidden.
-        if (_paused || _p.Length == 0 || !IsVisible)
+        if (_paused || _particles.Length == 0 || !IsVisible)
             return;
 
         var now = DateTime.Now;
@@ -181,9 +181,9 @@ public sealed class ParticleField : FrameworkElement
         // perFrame 0.05 and dt 2, factor = 1 - 0.95^2 = 0.0975.
         var factor = 1 - Math.Pow(1 - (settled ? 0.06 : perFrame), dt);
 
-        for (var i = 0; i < _p.Length; i++)
+        for (var i = 0; i < _particles.Length; i++)
         {
-            ref var p = ref _p[i];
+            ref var p = ref _particles[i];
             p.X += (p.Tx - p.X) * factor;
             p.Y += (p.Ty - p.Y) * factor;
             p.Size += (p.TSize - p.Size) * factor;
@@ -200,15 +200,15 @@ public sealed class ParticleField : FrameworkElement
 
         // Faded dots are dropped only after settling, so surplus dots finish their fade before
         // they are removed.
-        if (settled && _p.Any(x => x.TOp == 0)) // compact out the faded ones
-            _p = _p.Where(x => x.TOp != 0).ToArray();
+        if (settled && _particles.Any(x => x.TOp == 0)) // compact out the faded ones
+            _particles = _particles.Where(x => x.TOp != 0).ToArray();
 
         InvalidateVisual();
     }
 
     protected override void OnRender(DrawingContext dc)
     {
-        foreach (var p in _p)
+        foreach (var p in _particles)
         {
             if (p.Op <= 0.01)
                 continue;
