@@ -38,7 +38,7 @@ public sealed class RecordButton : Grid
     {
         Width = 90;
         Height = 90;
-        Cursor = System.Windows.Input.Cursors.Hand;
+        Cursor = Cursors.Hand;
         var red = Color.FromRgb(0xE5, 0x39, 0x35);
 
         _halo = new Ellipse
@@ -79,13 +79,10 @@ public sealed class RecordButton : Grid
 
         // Every layer is centered in the 90px cell, so the circles stack concentrically: halo 64,
         // glow 76, disc 60, and the ring or the stop icon on top.
-        foreach (UIElement child in new UIElement[] { _halo, _glow, _disc, _ring, _stop })
+        foreach (var child in new FrameworkElement[] { _halo, _glow, _disc, _ring, _stop })
         {
-            if (child is FrameworkElement fe)
-            {
-                fe.HorizontalAlignment = HorizontalAlignment.Center;
-                fe.VerticalAlignment = VerticalAlignment.Center;
-            }
+            child.HorizontalAlignment = HorizontalAlignment.Center;
+            child.VerticalAlignment = VerticalAlignment.Center;
             Children.Add(child);
         }
 
@@ -126,9 +123,9 @@ public sealed class RecordButton : Grid
             var beat = TimeSpan.FromSeconds(1.4);
             // The halo grows to 1.35x while its opacity falls from 1 to 0 over the same 1.4 s, so
             // each beat reads as a ring expanding and vanishing.
-            var halfBeat = new DoubleAnimation(1, 1.35, beat) { RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } };
-            halo.BeginAnimation(ScaleTransform.ScaleXProperty, halfBeat);
-            halo.BeginAnimation(ScaleTransform.ScaleYProperty, halfBeat);
+            var expand = new DoubleAnimation(1, 1.35, beat) { RepeatBehavior = RepeatBehavior.Forever, EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } };
+            halo.BeginAnimation(ScaleTransform.ScaleXProperty, expand);
+            halo.BeginAnimation(ScaleTransform.ScaleYProperty, expand);
             _halo.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, beat) { RepeatBehavior = RepeatBehavior.Forever });
         }
         else
