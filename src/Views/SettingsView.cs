@@ -21,7 +21,7 @@ public partial class SettingsView : UserControl
         {
             // The handler is attached on Loaded and removed on Unloaded, so a view that has left
             // the tree stops re-rendering, and a reload does not attach it twice.
-            _s.PropertyChanged += onChange!;
+            _s.PropertyChanged += onChange;
             // A load forces a billing refresh instead of relying on cached figures, and the timer
             // below repeats it every minute while the view is shown.
             _s.RefreshBilling(force: true);
@@ -34,7 +34,7 @@ public partial class SettingsView : UserControl
         };
         Unloaded += (_, _) =>
         {
-            _s.PropertyChanged -= onChange!;
+            _s.PropertyChanged -= onChange;
             _refresh.Stop();
         };
         _refresh.Tick += (_, _) => _s.RefreshBilling(force: true);

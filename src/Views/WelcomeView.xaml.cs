@@ -60,7 +60,7 @@ public partial class WelcomeView : UserControl
     public WelcomeView()
     {
         InitializeComponent();
-        Wave.Width = Brand.WordmarkWidth(66);
+        Wave.Width = Brand.WordmarkWidth(Wordmark.FontSize);
         _s.PropertyChanged += (_, e) =>
         {
             // Only LastError changes refresh the error line. Other shared-state changes are
